@@ -89,6 +89,13 @@ namespace OBNELIN.SPICE3.TraceBuffer
 	/// </summary>
 	public class TraceEvent
 	{
+		public TraceEvent(TraceEventType eventType, long time, int value)
+		{
+			EventType = eventType;
+			Time = time;
+			Value = value;
+		}
+
 		public TraceEventType EventType { get; }
 
 		/// <summary>
