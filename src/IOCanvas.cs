@@ -134,16 +134,19 @@ namespace SPICE3VirtualPointer
 			}
 
 			// The H events carry the upper byte of a 16-bit port, so value 0x03 on OutPort3H
-			// stores 0x0300. The stored value is replaced, not merged with the other half.
+			// stores 0x03 in bits 8 to 15. An L or H event keeps the other half's byte.
 			int shift;
+			int keep;
 			switch (eventType)
 			{
+				case TraceEventType.OutPort3L:
+				case TraceEventType.OutPort4L: shift = 0; keep = 0xFF00; break;
 				case TraceEventType.OutPort3H:
-				case TraceEventType.OutPort4H: shift = 8; break;
-				default: shift = 0; break;
+				case TraceEventType.OutPort4H: shift = 8; keep = 0x00FF; break;
+				default: shift = 0; keep = 0; break;
 			}
 
-			_valueMap[port] = (value << shift);
+			_valueMap[port] = (_valueMap[port] & keep) | (value << shift);
 			_isDirty = true;
 		}
 

@@ -187,12 +187,14 @@ namespace SPICE3VirtualPointer
             _scale = (float)Math.Min(_skElement.Width, _skElement.Height) / 2;
 
             _pointerRadius = 3;
-            // Only the mark paints change width. Jump paints keep the width set in the
-            // constructor.
+            // The mark and jump paints change width together.
             float val = (_skElement.Width < 500) ? 1 : 2;
 
             for (int i = 0; i < _lineColors; i++)
+            {
                 _paintMark[i].StrokeWidth = val;
+                _paintJump[i].StrokeWidth = val;
+            }
         }
 
         public void Invalidate()
