@@ -27,13 +27,6 @@ namespace OBNELIN.SPICE3.ClientLib
 		static readonly double[] _centerX = { -0.5, 0.5, 0.5, -0.5 };
 		static readonly double[] _centerY = { 0.5, 0.5, -0.5, -0.5 };
 
-		static readonly TraceEventType[] _portEvents =
-		{
-			TraceEventType.OutPort0, TraceEventType.OutPort1, TraceEventType.OutPort2,
-			TraceEventType.OutPort3L, TraceEventType.OutPort3H, TraceEventType.OutPort4L, TraceEventType.OutPort4H,
-			TraceEventType.OutUniPort0, TraceEventType.OutUniPort1,
-		};
-
 		// The simulated card's clock runs on across clients, as trace time on a card does.
 		static readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 		long _step;
@@ -108,11 +101,13 @@ namespace OBNELIN.SPICE3.ClientLib
 				if (_step % _portSteps == 0)
 				{
 					long count = _step / _portSteps;
-					for (int i = 0; i < _portEvents.Length; ++i)
+					// Every port event, OutPort0 to OutUniPort1; Port_D and Port_E come as byte
+					// pairs, OutPort3L to OutPort4H.
+					for (TraceEventType type = TraceEventType.OutPort0; type <= TraceEventType.OutUniPort1; ++type)
 					{
-						// Port_D and Port_E come as byte pairs, OutPort3L to OutPort4H.
-						int mask = _portEvents[i] >= TraceEventType.OutPort3L && _portEvents[i] <= TraceEventType.OutPort4H ? 0xFF : 0xFFFFFF;
-						events.Add(new TraceEvent(_portEvents[i], time, (int)(count * (2 * i + 1)) & mask));
+						int i = type - TraceEventType.OutPort0;
+						int mask = type >= TraceEventType.OutPort3L && type <= TraceEventType.OutPort4H ? 0xFF : 0xFFFFFF;
+						events.Add(new TraceEvent(type, time, (int)(count * (2 * i + 1)) & mask));
 					}
 				}
 			}
