@@ -240,13 +240,15 @@ namespace SPICE3VirtualPointer
             canvas.Clear(SKColor.Parse("222"));
             var rectBgStart = TransFormPoint(new SKPoint(-0.5f * size, -0.5f * size));
             // This square spans the same ±size/2 range that AddPoint maps full-scale positions to.
-            canvas.DrawRect(rectBgStart.X, rectBgStart.Y, size * _zoom, size * _zoom, new SKPaint() { Color = SKColor.Parse("444"), Style = SKPaintStyle.Fill });
+            using var backgroundPaint = new SKPaint() { Color = SKColor.Parse("444"), Style = SKPaintStyle.Fill };
+            canvas.DrawRect(rectBgStart.X, rectBgStart.Y, size * _zoom, size * _zoom, backgroundPaint);
             canvas.DrawLine(0, offsetY + height / 2, width, offsetY + height / 2, _gridPaint);
             canvas.DrawLine(offsetX + width / 2, 0, offsetX + width / 2, height, _gridPaint);
 
-            // The newest written entry. The scan below walks backwards from it and counts entries
-            // newer than newest time minus _recordTime.
-            int lastIndex = Math.Max(0, _currentPointIndex - 1);
+            // The newest written entry, at the end of the buffer once the write index has wrapped.
+            // The scan below walks backwards from it and counts entries newer than newest time
+            // minus _recordTime.
+            int lastIndex = (_currentPointIndex + _bufferSize - 1) % _bufferSize;
             double minTime = _currentPositions[lastIndex].Item2 - _recordTime;
             int maxIndex = 0;
             for (int i = 0; i < _bufferSize; i++)
@@ -273,6 +275,7 @@ namespace SPICE3VirtualPointer
                 {
                     canvas.DrawPath(path, paint[colorIndexLastPath - 1]);
                 }
+                path?.Dispose();
                 path = new SKPath();
                 path.MoveTo(start);
             }
@@ -318,6 +321,7 @@ namespace SPICE3VirtualPointer
                 // The newest chunk is drawn with index 0, which has the highest alpha.
                 canvas.DrawPath(path, lastGate ? _paintMark[0] : _paintJump[0]);
             }
+            path?.Dispose();
 
             var (pointingPositionPx, _, pointingGateActive) = _currentPositions[lastIndex];
             var pointingPositionPasted = TransFormPoint(pointingPositionPx);
