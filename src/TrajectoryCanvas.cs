@@ -64,7 +64,7 @@ namespace SPICE3VirtualPointer
         double _scrollBarValueY = 0.5;
         Point? _lastDrag;
         const int _eventSkip = 0;
-        float _maxByte = 524287;
+        float _maxPosition = 524287;
         const int _bufferSize = 200000;
 
         int _currentPointIndex;
@@ -75,7 +75,7 @@ namespace SPICE3VirtualPointer
 
         int? _x;
         int? _y;
-        bool gate;
+        bool _gate;
         float _scale;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -126,22 +126,22 @@ namespace SPICE3VirtualPointer
                 }
                 else
                 {
-                    double countX = 0;
-                    double countY = 0;
+                    double sumX = 0;
+                    double sumY = 0;
                     for (int i = 0; i < _positionIndex; i++)
                     {
-                        countX += _positions[i, 0];
-                        countY += _positions[i, 1];
+                        sumX += _positions[i, 0];
+                        sumY += _positions[i, 1];
                     }
 
-                    x = countX / _positionIndex;
-                    y = countY / _positionIndex;
+                    x = sumX / _positionIndex;
+                    y = sumY / _positionIndex;
                 }
 
-                // The position is normalised by _maxByte and scaled to half the short edge. Y is
+                // The position is normalised by _maxPosition and scaled to half the short edge. Y is
                 // negated because screen Y grows downward. With _scale 150, x = 262144 lands about
                 // 75 px right of centre before zoom.
-                _currentPositions[_currentPointIndex] = (new SKPoint((float)x / _maxByte * _scale, -((float)y / _maxByte) * _scale), traceEvent.Time, gate);
+                _currentPositions[_currentPointIndex] = (new SKPoint((float)x / _maxPosition * _scale, -((float)y / _maxPosition) * _scale), traceEvent.Time, _gate);
 
                 // When the index wraps, the oldest entries are overwritten.
                 _currentPointIndex = (_currentPointIndex + 1) % _bufferSize;
@@ -153,7 +153,7 @@ namespace SPICE3VirtualPointer
                 // A pending position is flushed before the gate changes, so it keeps the gate
                 // state it was reached under.
                 AddPoint(true);
-                gate = traceEvent.Value != 0;
+                _gate = traceEvent.Value != 0;
             }
 
             else if (traceEvent.EventType == TraceEventType.XOutputRequest)
@@ -188,12 +188,12 @@ namespace SPICE3VirtualPointer
 
             _pointerRadius = 3;
             // The mark and jump paints change width together.
-            float val = (_skElement.Width < 500) ? 1 : 2;
+            float strokeWidth = (_skElement.Width < 500) ? 1 : 2;
 
             for (int i = 0; i < _lineColors; i++)
             {
-                _paintMark[i].StrokeWidth = val;
-                _paintJump[i].StrokeWidth = val;
+                _paintMark[i].StrokeWidth = strokeWidth;
+                _paintJump[i].StrokeWidth = strokeWidth;
             }
         }
 
