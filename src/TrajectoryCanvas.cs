@@ -138,8 +138,8 @@ namespace SPICE3VirtualPointer
                     y = sumY / _positionIndex;
                 }
 
-                // The position is normalised by _maxPosition and scaled to half the short edge. Y is
-                // negated because screen Y grows downward. With _scale 150, x = 262144 lands about
+                // The position is normalised by _maxPosition and scaled to half the short edge. Y
+                // is negated because screen Y grows downward. With _scale 150, x = 262144 lands about
                 // 75 px right of centre before zoom.
                 _currentPositions[_currentPointIndex] = (new SKPoint((float)x / _maxPosition * _scale, -((float)y / _maxPosition) * _scale), traceEvent.Time, _gate);
 
@@ -206,7 +206,7 @@ namespace SPICE3VirtualPointer
         {
             float width = (float)_skElement.ActualWidth;
             float height = (float)_skElement.ActualHeight;
-            float size = (float)Math.Min(width, height);
+            float size = Math.Min(width, height);
             SKPath path = null;
             float offsetX;
             float offsetY;
@@ -223,9 +223,9 @@ namespace SPICE3VirtualPointer
             float centerY = (float)(_skElement.ActualHeight / 2);
             var canvas = e.Surface.Canvas;
 
-            SKPoint TransFormPoint(SKPoint toTransForm)
+            SKPoint TransformPoint(SKPoint point)
             {
-                return new SKPoint(offsetX + _zoom * toTransForm.X + centerX, offsetY + _zoom * toTransForm.Y + centerY);
+                return new SKPoint(offsetX + _zoom * point.X + centerX, offsetY + _zoom * point.Y + centerY);
             }
 
             float uiScaleFactor = 1;
@@ -238,7 +238,7 @@ namespace SPICE3VirtualPointer
             // everything below be drawn in WPF units.
             canvas.Scale(uiScaleFactor);
             canvas.Clear(SKColor.Parse("222"));
-            var rectBgStart = TransFormPoint(new SKPoint(-0.5f * size, -0.5f * size));
+            var rectBgStart = TransformPoint(new SKPoint(-0.5f * size, -0.5f * size));
             // This square spans the same ±size/2 range that AddPoint maps full-scale positions to.
             using var backgroundPaint = new SKPaint() { Color = SKColor.Parse("444"), Style = SKPaintStyle.Fill };
             canvas.DrawRect(rectBgStart.X, rectBgStart.Y, size * _zoom, size * _zoom, backgroundPaint);
@@ -250,7 +250,7 @@ namespace SPICE3VirtualPointer
             // minus _recordTime.
             int lastIndex = (_currentPointIndex + _bufferSize - 1) % _bufferSize;
             double minTime = _currentPositions[lastIndex].Item2 - _recordTime;
-            int maxIndex = 0;
+            int pointCount = 0;
             for (int i = 0; i < _bufferSize; i++)
             {
                 int index = lastIndex - i;
@@ -262,11 +262,12 @@ namespace SPICE3VirtualPointer
                 // scan stops at the start of the buffer.
                 if (time <= minTime || time == 0)
                     break;
-                maxIndex++;
+                pointCount++;
             }
 
-            // This return also protects the modulo by devide below, which is 0 when maxIndex is 0.
-            if (maxIndex == 0)
+            // This return also protects the modulo by chunkSize below, which is 0 when pointCount
+            // is 0.
+            if (pointCount == 0)
                 return;
 
             void AddPath(SKPoint start, int colorIndexLastPath, SKPaint[] paint, bool drawPath)
@@ -281,38 +282,38 @@ namespace SPICE3VirtualPointer
             }
 
             bool lastGate = false;
-            int startIndex = lastIndex - maxIndex;
+            int startIndex = lastIndex - pointCount;
             if (startIndex < 0)
                 startIndex += _bufferSize;
 
-            // devide is rounded up so floor(i / devide) never exceeds _lineColors - 1. The colour
-            // index then stays between 1 and 10, and paint[index - 1] stays in range. For example,
-            // maxIndex 25 gives devide 3, and i = 24 gives index 10 - 8 = 2.
-            int devide = (int)Math.Ceiling(maxIndex / (double)(_lineColors));
-            for (int i = 0; i < maxIndex; i++)
+            // chunkSize is rounded up so floor(i / chunkSize) never exceeds _lineColors - 1. The
+            // colour index then stays between 1 and 10, and paint[index - 1] stays in range. For
+            // example, pointCount 25 gives chunkSize 3, and i = 24 gives index 10 - 8 = 2.
+            int chunkSize = (int)Math.Ceiling(pointCount / (double)(_lineColors));
+            for (int i = 0; i < pointCount; i++)
             {
                 int index = startIndex + i;
                 if (index >= _bufferSize)
                     index -= _bufferSize;
                 var (pos, time, gateOn) = _currentPositions[index];
-                var gatedPosition = TransFormPoint(pos);
+                var screenPosition = TransformPoint(pos);
                 if (lastGate != gateOn && i != 0)
                 {
-                    var lastPoint = path?.Points.LastOrDefault() ?? gatedPosition;
+                    var lastPoint = path?.Points.LastOrDefault() ?? screenPosition;
                     // On a gate change the open path is drawn with the previous gate's colour, and
                     // the new path starts at its last point so the trace stays connected. Jump
                     // paths are drawn only when OnlyLaser is false.
-                    AddPath(lastPoint, _lineColors - (int)Math.Floor(i / (double)devide), lastGate ? _paintMark : _paintJump, lastGate | !OnlyLaser);
+                    AddPath(lastPoint, _lineColors - (int)Math.Floor(i / (double)chunkSize), lastGate ? _paintMark : _paintJump, lastGate | !OnlyLaser);
                 }
 
                 lastGate = gateOn;
-                path?.LineTo(gatedPosition);
+                path?.LineTo(screenPosition);
 
-                // Starting a new path every devide points splits the window into _lineColors
+                // Starting a new path every chunkSize points splits the window into _lineColors
                 // chunks. Later chunks get a lower index and so a more opaque paint.
-                if (i % devide == 0)
+                if (i % chunkSize == 0)
                 {
-                    AddPath(gatedPosition, _lineColors - (int)Math.Floor(i / (double)devide), gateOn ? _paintMark : _paintJump, gateOn | !OnlyLaser);
+                    AddPath(screenPosition, _lineColors - (int)Math.Floor(i / (double)chunkSize), gateOn ? _paintMark : _paintJump, gateOn | !OnlyLaser);
                 }
             }
 
@@ -323,10 +324,10 @@ namespace SPICE3VirtualPointer
             }
             path?.Dispose();
 
-            var (pointingPositionPx, _, pointingGateActive) = _currentPositions[lastIndex];
-            var pointingPositionPasted = TransFormPoint(pointingPositionPx);
+            var (pointerPosition, _, pointerGateOn) = _currentPositions[lastIndex];
+            var pointerScreenPosition = TransformPoint(pointerPosition);
 
-            canvas.DrawCircle(pointingPositionPasted, _pointerRadius, pointingGateActive ? _paintPointMark : _paintPointJump);
+            canvas.DrawCircle(pointerScreenPosition, _pointerRadius, pointerGateOn ? _paintPointMark : _paintPointJump);
         }
 
         void OnMouseWheel(object sender, MouseWheelEventArgs e)
