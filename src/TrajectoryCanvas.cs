@@ -332,7 +332,7 @@ namespace SPICE3VirtualPointer
 
         void OnMouseWheel(object sender, MouseWheelEventArgs e)
         {
-            float zoom = _zoom;
+            float oldZoom = _zoom;
             if (e.Delta > 0)
             {
                 _zoom *= 1.2f;
@@ -362,14 +362,14 @@ namespace SPICE3VirtualPointer
                 float centerX = (float)(_skElement.ActualWidth / 2);
                 double offsetX;
                 if (ScrollBarEnabledX)
-                    offsetX = (-_skElement.ActualWidth + minEdge * zoom) * (0.5 - ScrollBarValueX);
+                    offsetX = (-_skElement.ActualWidth + minEdge * oldZoom) * (0.5 - ScrollBarValueX);
                 else
                     offsetX = 0;
                 // This is the content coordinate under the mouse at the old zoom. The scroll value
                 // is then chosen so that the same point stays under the mouse at the new zoom.
-                double pixelX = (mousePosition.X - offsetX - centerX) / zoom;
-                double mouseXPx = mousePosition.X - (pixelX * _zoom + centerX);
-                ScrollBarValueX = 0.5 - (mouseXPx / (-_skElement.ActualWidth + minEdge * _zoom));
+                double contentX = (mousePosition.X - offsetX - centerX) / oldZoom;
+                double newOffsetX = mousePosition.X - (contentX * _zoom + centerX);
+                ScrollBarValueX = 0.5 - (newOffsetX / (-_skElement.ActualWidth + minEdge * _zoom));
             }
 
             if (ViewPortSizeY != 1)
@@ -377,12 +377,12 @@ namespace SPICE3VirtualPointer
                 float centerY = (float)(_skElement.ActualHeight / 2);
                 double offsetY;
                 if (ScrollBarEnabledY)
-                    offsetY = (-_skElement.ActualHeight + minEdge * zoom) * (0.5 - ScrollBarValueY);
+                    offsetY = (-_skElement.ActualHeight + minEdge * oldZoom) * (0.5 - ScrollBarValueY);
                 else
                     offsetY = 0;
-                double pixelY = (mousePosition.Y - offsetY - centerY) / zoom;
-                double mouseYPx = mousePosition.Y - (pixelY * _zoom + centerY);
-                ScrollBarValueY = 0.5 - (mouseYPx / (-_skElement.ActualHeight + minEdge * _zoom));
+                double contentY = (mousePosition.Y - offsetY - centerY) / oldZoom;
+                double newOffsetY = mousePosition.Y - (contentY * _zoom + centerY);
+                ScrollBarValueY = 0.5 - (newOffsetY / (-_skElement.ActualHeight + minEdge * _zoom));
             }
 
             _skElement.InvalidateVisual();
