@@ -181,15 +181,15 @@ namespace SPICE3VirtualPointer
 				int pinCount = PortConfig.GetPinCount(port);
 				for (int i = 0; i < pinCount; ++i)
 				{
-					float xAxis = 10 + (totalPinCount - i - 1) * 16;
-					float yAxis = 10 + portIndex * 16;
+					float x = 10 + (totalPinCount - i - 1) * 16;
+					float y = 10 + portIndex * 16;
 
 					// While not running, every pin is drawn at level 0.
 					int bit = IsRunning ? (curValue & (1 << i)) >> i : 0;
 					int dir = (curDirection & (1 << i)) >> i;
 
-					int isSubscribed = PortSubscriptionMap[port] == true ? 0 : 1;
-					canvas.DrawCircle(new SKPoint(xAxis, yAxis), 7f, _colors[isSubscribed, dir, bit]);
+					int unsubscribed = PortSubscriptionMap[port] == true ? 0 : 1;
+					canvas.DrawCircle(new SKPoint(x, y), 7f, _colors[unsubscribed, dir, bit]);
 				}
 
 				++portIndex;
