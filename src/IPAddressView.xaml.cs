@@ -6,18 +6,18 @@ namespace SPICE3VirtualPointer
  : MahApps.Metro.Controls.MetroWindow, System.ComponentModel.INotifyPropertyChanged
 	{
 		/// <summary>
-		/// IP addres property
+		/// IP address property
 		/// </summary>
-		string _iPAddress;
+		string _ipAddress;
 		public string IPAddress
 		{
 			get
 			{
-				return _iPAddress;
+				return _ipAddress;
 			}
 			set
 			{
-				_iPAddress = value;
+				_ipAddress = value;
 				RaisePropertyChanged();
 			}
 		}
